@@ -654,8 +654,8 @@ namespace STC_ISP
         }
 
         /// <summary>
-        /// Only record types 00 and 01 are kept. Addresses come from the 16-bit field, so
-        /// extended-address records are ignored and data over 32 KB overflows short.
+        /// Only record types 00 and 01 are kept. Addresses come from the unsigned 16-bit field, so
+        /// extended-address records are ignored.
         /// </summary>
         public static byte[] LoadHexFile(string fileName) //Hex转Bin
         {
@@ -708,10 +708,10 @@ namespace STC_ISP
                 }
                 num = 0;
                 length = text3.Length;
-                short[] array3 = new short[length / 4];
+                ushort[] array3 = new ushort[length / 4];
                 for (int i = 0; i < length; i += 4)
                 {
-                    array3[num] = short.Parse(text3.Substring(i, 4), NumberStyles.HexNumber);
+                    array3[num] = ushort.Parse(text3.Substring(i, 4), NumberStyles.HexNumber);
                     num++;
                 }
                 num = 0;
