@@ -15,7 +15,7 @@ namespace Devices
         private const double StartHz = 12000000, StepHz = 140625;
         public readonly byte[] Flash = Enumerable.Repeat((byte)0xFF, 65536).ToArray();
         /// <summary>The end of the highest block written since the last erase.</summary>
-        public int Used;
+        private int Used;
         public byte[] Options;
         private double clockHz = 24019200;
         private bool helloSent;
