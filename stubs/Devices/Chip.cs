@@ -15,7 +15,7 @@ namespace Devices
         private const double StartHz = 12000000, StepHz = 140625;
         public readonly byte[] Flash = Enumerable.Repeat((byte)0xFF, 65536).ToArray();
         /// <summary>The end of the highest block written since the last erase.</summary>
-        private int Used;
+        private int used;
         public byte[] Options;
         private double clockHz = 24019200;
         private bool helloSent;
@@ -85,7 +85,7 @@ namespace Devices
                     break;
                 case 0x03:
                     Array.Fill(this.Flash, (byte)0xFF);
-                    this.Used = 0;
+                    this.used = 0;
                     this.Send(new byte[8] { 0x03, 0, 0, 0, 0, 0, 0, 0 });
                     break;
                 case 0x26:
@@ -98,7 +98,7 @@ namespace Devices
                 case 0x82:
                     int address = p[1] * 256 + p[2];
                     Array.Copy(p, 5, this.Flash, address, 128);
-                    this.Used = Math.Max(this.Used, address + 128);
+                    this.used = Math.Max(this.used, address + 128);
                     this.Send(new byte[] { 0x02, 0x54 });
                     break;
                 case 0x04:
@@ -110,7 +110,7 @@ namespace Devices
                     this.helloSent = false;
                     if (this.imagePath != null)
                     {
-                        File.WriteAllBytes(this.imagePath, this.Flash[..this.Used]);
+                        File.WriteAllBytes(this.imagePath, this.Flash[..this.used]);
                     }
                     break;
             }
