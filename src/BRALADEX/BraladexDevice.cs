@@ -167,8 +167,8 @@ namespace BRALADEX
             }
             serial.DtrEnable = true;
             serial.BaudRate = 57600;
-            serial.PortName = portName;
             serial.Close();
+            serial.PortName = portName;
             try
             {
                 serial.Open();
@@ -275,11 +275,10 @@ namespace BRALADEX
                     }
                     return new ValueTuple<bool, string, string, Device>(false, "Second respons error.", ToStringHelper.ToString(array5, ToStringHelper.DispType.Hex, " "), null);
                 }
-                // Indexes 4 through 7 are read without checking the length, so a reply shorter
-                // than 8 bytes throws here.
+                // A reply shorter than 8 bytes carries no versions and is unsupported.
                 if (data[3] == 1)
                 {
-                    if (data[4] == 1)
+                    if (data.Length >= 8 && data[4] == 1)
                     {
                         if (closePortWhenSuccess)
                         {
@@ -294,10 +293,7 @@ namespace BRALADEX
                         data[6] = ((data[6] > 20) ? (byte)0 : data[6]);
                         return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], (int)data[3], (int)data[5], (int)data[6], (int)data[7]));
                     }
-                    if (closePortWhenSuccess)
-                    {
-                        serial.Close();
-                    }
+                    serial.Close();
                     Action<Device.ConnectEvent> action7 = action;
                     if (action7 != null)
                     {
@@ -307,10 +303,7 @@ namespace BRALADEX
                 }
                 else
                 {
-                    if (closePortWhenSuccess)
-                    {
-                        serial.Close();
-                    }
+                    serial.Close();
                     Action<Device.ConnectEvent> action8 = action;
                     if (action8 != null)
                     {

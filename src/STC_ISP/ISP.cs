@@ -590,7 +590,6 @@ namespace STC_ISP
                     this.events.OnInfoChange("Booting...\r\n");
                     this.events.OnInfoChange(">>>>>>>>>>>>SUCCESS<<<<<<<<<<<<<<<\r\n");
                     this.Send_CMD(this.CMD_RUN);
-                    this.serialPort.Close();
                     this.status = Status.idle;
                     this.events.OnStatusChange(IspResult.success, FailReason.NULL);
                     this.Dispose();

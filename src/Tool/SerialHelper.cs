@@ -80,7 +80,7 @@ namespace Tool
                 return new byte[0];
             }
             byte[] array = new byte[serial.BytesToRead];
-            serial.Read(array, 0, array.Length);
+            System.Array.Resize(ref array, serial.Read(array, 0, array.Length));
             return array;
         }
     }

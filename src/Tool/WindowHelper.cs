@@ -27,7 +27,7 @@ namespace Tool
         /// </summary>
         public static bool IsWindowShowingDialog(Form form)
         {
-            if (form == null)
+            if (form == null || !form.IsHandleCreated)
             {
                 return false;
             }

@@ -39,6 +39,8 @@ public class DeviceTests
         Assert.True(success);
         Assert.Equal(9, device.firmwareVersion);
         Assert.True(serial.IsOpen);
+        (success, _, _, _) = await Device.DetecDevice("DetectKeep", false, serial);
+        Assert.True(success);
     }
 
     [Theory]
@@ -46,6 +48,7 @@ public class DeviceTests
     [InlineData("FF 03 05 01", "Wrong response data.", "FF 03 05 01")]
     [InlineData("FF 02 63 01 01 06 00 00", "Unsupported device, please update your software.", "response:FF 02 63 01 01 06 00 00")]
     [InlineData("FF 02 05 01", "Second respons error.", "FF 02 05 01")]
+    [InlineData("FF 02 05 01 01 06", "Unsupport response data, please update your software.", "response:FF 02 05 01 01 06")]
     [InlineData("FF 02 05 01 02 06 00 00", "Unsupport response data, please update your software.", "response:FF 02 05 01 02 06 00 00")]
     [InlineData("FF 02 05 02 01 06 00 00", "Unsupport response data(control version not support), please update your software.", "response:FF 02 05 02 01 06 00 00")]
     public async Task RejectsReply(string reply, string expectedMessage, string expectedDetail)

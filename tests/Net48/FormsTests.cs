@@ -17,12 +17,14 @@ public class FormsTests
             Assert.Equal(new Point(200, 300), child.Location);
             Assert.False(WindowHelper.IsWindowShowing(null));
             Assert.True(WindowHelper.IsWindowShowing(child));
+            Assert.False(WindowHelper.IsWindowShowingDialog(child));
             parent.Show();
             Assert.True(WindowHelper.IsWindowShowingDialog(parent));
             parent.Hide();
             Assert.False(WindowHelper.IsWindowShowingDialog(parent));
             child.Dispose();
             Assert.False(WindowHelper.IsWindowShowing(child));
+            Assert.False(WindowHelper.IsWindowShowingDialog(child));
         }
     }
 
