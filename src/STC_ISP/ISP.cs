@@ -522,24 +522,16 @@ namespace STC_ISP
             {
                 this.events.OnProgressChange(30);
                 // Keys go first; code follows when the key list is exhausted. An empty code list
-                // would make list4[num5] throw.
+                // would make codeData[codeIndex1++] throw.
                 if (this.keyData.Count != 0)
                 {
                     this.events.OnInfoChange("Writting Key...\r\n");
-                    List<byte[]> list3 = this.keyData;
-                    ISP isp = this;
-                    int num5 = this.keyIndex1;
-                    isp.keyIndex1 = num5 + 1;
-                    this.Send_CMD(list3[num5]);
+                    this.Send_CMD(this.keyData[this.keyIndex1++]);
                 }
                 else
                 {
                     this.events.OnInfoChange("Writting Code...\r\n");
-                    List<byte[]> list4 = this.codeData;
-                    ISP isp = this;
-                    int num5 = this.codeIndex1;
-                    isp.codeIndex1 = num5 + 1;
-                    this.Send_CMD(list4[num5]);
+                    this.Send_CMD(this.codeData[this.codeIndex1++]);
                 }
                 this.TimerTaskIspTimeOut.ResetTime(1000);
             }
@@ -549,20 +541,12 @@ namespace STC_ISP
                 {
                     if (this.keyIndex1 < this.keyData.Count)
                     {
-                        List<byte[]> list3 = this.keyData;
-                        ISP isp = this;
-                        int num5 = this.keyIndex1;
-                        isp.keyIndex1 = num5 + 1;
-                        this.Send_CMD(list3[num5]);
+                        this.Send_CMD(this.keyData[this.keyIndex1++]);
                     }
                     else
                     {
                         this.events.OnInfoChange("Writting Code...\r\n");
-                        List<byte[]> list4 = this.codeData;
-                        ISP isp = this;
-                        int num5 = this.codeIndex1;
-                        isp.codeIndex1 = num5 + 1;
-                        this.Send_CMD(list4[num5]);
+                        this.Send_CMD(this.codeData[this.codeIndex1++]);
                     }
                 }
                 if (data[5] == 2 && data[6] == 84)
@@ -572,11 +556,7 @@ namespace STC_ISP
                     this.events.OnProgressChange((int)(35.0 + (double)((float)this.codeIndex1 / (float)this.codeData.Count * 100f) * 0.6 + 0.5));
                     if (this.codeIndex1 < this.codeData.Count)
                     {
-                        List<byte[]> list5 = this.codeData;
-                        ISP isp = this;
-                        int num5 = this.codeIndex1;
-                        isp.codeIndex1 = num5 + 1;
-                        this.Send_CMD(list5[num5]);
+                        this.Send_CMD(this.codeData[this.codeIndex1++]);
                     }
                     else
                     {
