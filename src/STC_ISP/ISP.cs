@@ -304,10 +304,9 @@ namespace STC_ISP
                     }
                 }, 10);
                 this.runningTask0x7E.Start();
-                TimerTask timerTaskTips = this.TimerTaskTips;
-                if (timerTaskTips != null)
+                if (this.TimerTaskTips != null)
                 {
-                    timerTaskTips.Cancel();
+                    this.TimerTaskTips.Cancel();
                 }
                 // After 3 s with probing still running, only hints are shown; the probing itself
                 // goes on.
@@ -361,10 +360,9 @@ namespace STC_ISP
         {
             if (data[4] == 48 && data[5] == 80)
             {
-                KeepRunningTask keepRunningTask = this.runningTask0x7E;
-                if (keepRunningTask != null)
+                if (this.runningTask0x7E != null)
                 {
-                    keepRunningTask.Stop();
+                    this.runningTask0x7E.Stop();
                 }
                 // The reported count is scaled by the 57600 probe baud, e.g. 417 counts gives
                 // 24,019,200 Hz.
@@ -390,10 +388,9 @@ namespace STC_ISP
                 }, 10);
                 this.runningTask0xFE.Start();
                 this.status = Status.atisp;
-                TimerTask timerTaskIspTimeOut = this.TimerTaskIspTimeOut;
-                if (timerTaskIspTimeOut != null)
+                if (this.TimerTaskIspTimeOut != null)
                 {
-                    timerTaskIspTimeOut.Cancel();
+                    this.TimerTaskIspTimeOut.Cancel();
                 }
                 this.TimerTaskIspTimeOut = new TimerTask(delegate ()
                 {
@@ -405,8 +402,7 @@ namespace STC_ISP
                     }
                 }, 1000, null);
             }
-            bool flag = data[4] == 12 && data[5] == 0;
-            if (flag)
+            if (data[4] == 12 && data[5] == 0)
             {
                 this.events.OnProgressChange(4);
                 // Counts are converted to Hz as count*57600/2, e.g. 834 gives 24,019,200 Hz.
@@ -431,14 +427,12 @@ namespace STC_ISP
                 this.events.OnProgressChange(5);
                 this.TimerTaskIspTimeOut.ResetTime(1000);
             }
-            bool flag2 = data[4] == 32 && data[5] == 0;
-            if (flag2)
+            if (data[4] == 32 && data[5] == 0)
             {
                 this.events.OnProgressChange(6);
-                KeepRunningTask keepRunningTask = this.runningTask0xFE;
-                if (keepRunningTask != null)
+                if (this.runningTask0xFE != null)
                 {
-                    keepRunningTask.Stop();
+                    this.runningTask0xFE.Stop();
                 }
                 List<int> list = new List<int>();
                 List<int> list2 = new List<int>();
@@ -456,14 +450,7 @@ namespace STC_ISP
                 this.events.OnInfoChange(string.Format("Set freq at: {0}Hz  error: {1}%", list[num4], (double)(list[num4] - 24000000) * 100.0 / 2.4E+07) + "\r\n");
                 this.CMD_HARDOPTION[33] = this.CMD_SETFREQ[2 + 2 * num4];
                 this.CMD_HARDOPTION[34] = this.CMD_SETFREQ[2 + 2 * num4 + 1];
-                this.events.OnInfoChange(string.Concat(new string[]
-                {
-                "Use parameter：0x",
-                ToStringHelper.ToString(this.CMD_HARDOPTION[33], ToStringHelper.DispType.Hex),
-                    ",0x",
-                ToStringHelper.ToString(this.CMD_HARDOPTION[34], ToStringHelper.DispType.Hex),
-                "\r\n"
-                }));
+                this.events.OnInfoChange("Use parameter：0x" + ToStringHelper.ToString(this.CMD_HARDOPTION[33], ToStringHelper.DispType.Hex) + ",0x" + ToStringHelper.ToString(this.CMD_HARDOPTION[34], ToStringHelper.DispType.Hex) + "\r\n");
 
                     // Any other baud rate leaves the values from a previous run or the constructor
                     // in place.
