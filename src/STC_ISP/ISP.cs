@@ -28,14 +28,14 @@ namespace STC_ISP
         private SerialPort serialPort;
         private TimerTask TimerTaskTips;
         private TimerTask TimerTaskIspTimeOut;
-        private KeepRunningTask runningTask0x7E;
+        private KeepRunningTask runningTask0x7F;
         private KeepRunningTask runningTask0xFE;
         private int keyIndex1;
         private int codeIndex1;
         private byte[] CMD_GET_START_AND_CENTER_FREQ;
         private byte[] CMD_SETFREQ;
         private byte[] CMD_REHELLO;
-        private byte[] CMD_UNKNOW;
+        private byte[] CMD_UNLOCK;
         private byte[] CMD_ERASER;
         private byte[] CMD_HARDOPTION;
         private byte[] CMD_RUN;
@@ -97,7 +97,7 @@ namespace STC_ISP
             139,
             129
             };
-            this.CMD_UNKNOW = new byte[]
+            this.CMD_UNLOCK = new byte[]
             {
             5,
             0,
@@ -288,7 +288,7 @@ namespace STC_ISP
                 this.events.OnInfoChange("Detecting...\r\n");
                 // Sends 0x7F every 10 ms until the chip answers; a write failure means the port
                 // vanished, so the session is ended.
-                this.runningTask0x7E = new KeepRunningTask(delegate ()
+                this.runningTask0x7F = new KeepRunningTask(delegate ()
                 {
                     try
                     {
@@ -303,7 +303,7 @@ namespace STC_ISP
                         this.Dispose();
                     }
                 }, 10);
-                this.runningTask0x7E.Start();
+                this.runningTask0x7F.Start();
                 if (this.TimerTaskTips != null)
                 {
                     this.TimerTaskTips.Cancel();
@@ -312,7 +312,7 @@ namespace STC_ISP
                 // goes on.
                 this.TimerTaskTips = new TimerTask(delegate ()
                 {
-                    if (this.runningTask0x7E.state == KeepRunningTask.TaskState.running)
+                    if (this.runningTask0x7F.state == KeepRunningTask.TaskState.running)
                     {
                         this.events.OnInfoChange("No response...\r\n");
                         this.events.OnInfoChange("Please try turn off power then turn on the power.\r\n");
@@ -360,9 +360,9 @@ namespace STC_ISP
         {
             if (data[4] == 48 && data[5] == 80)
             {
-                if (this.runningTask0x7E != null)
+                if (this.runningTask0x7F != null)
                 {
-                    this.runningTask0x7E.Stop();
+                    this.runningTask0x7F.Stop();
                 }
                 // The reported count is scaled by the 57600 probe baud, e.g. 417 counts gives
                 // 24,019,200 Hz.
@@ -492,7 +492,7 @@ namespace STC_ISP
                 // The host switches baud only after the chip confirms the new rate.
                 isp.serialPort.BaudRate = this.config.baudRate;
                 this.events.OnInfoChange("Unlocking...\r\n");
-                this.Send_CMD(this.CMD_UNKNOW);
+                this.Send_CMD(this.CMD_UNLOCK);
                 this.events.OnProgressChange(9);
                 this.TimerTaskIspTimeOut.ResetTime(1000);
             }
@@ -603,7 +603,7 @@ namespace STC_ISP
         public void Dispose()
         {
             this.status = Status.idle;
-            this.runningTask0x7E?.Stop();
+            this.runningTask0x7F?.Stop();
             this.runningTask0xFE?.Stop();
             this.TimerTaskTips?.Cancel();
             this.TimerTaskIspTimeOut?.Cancel();
