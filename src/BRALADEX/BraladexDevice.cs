@@ -175,17 +175,15 @@ namespace BRALADEX
             }
             catch (Exception ex)
             {
-                Action<Device.ConnectEvent> action2 = action;
-                if (action2 != null)
+                if (action != null)
                 {
-                    action2(Device.ConnectEvent.OpenPortFailed);
+                    action(Device.ConnectEvent.OpenPortFailed);
                 }
                 return new ValueTuple<bool, string, string, Device>(false, "Open port failed. Please close other controll software.", ex.ToString(), null);
             }
-            Action<Device.ConnectEvent> action3 = action;
-            if (action3 != null)
+            if (action != null)
             {
-                action3(Device.ConnectEvent.OpenPortSuccess);
+                action(Device.ConnectEvent.OpenPortSuccess);
             }
             serial.Write(new byte[]
             {
@@ -201,10 +199,9 @@ namespace BRALADEX
             if (data.Length < 4 || data[0] != byte.MaxValue || data[1] != 2)
             {
                 serial.Close();
-                Action<Device.ConnectEvent> action11 = action;
-                if (action11 != null)
+                if (action != null)
                 {
-                    action11(Device.ConnectEvent.VerifyFailed);
+                    action(Device.ConnectEvent.VerifyFailed);
                 }
                 return new ValueTuple<bool, string, string, Device>(false, (data.Length == 0) ? "No response data from device." : "Wrong response data.", ToStringHelper.ToString(data, ToStringHelper.DispType.Hex, " "), null);
             }
@@ -217,10 +214,9 @@ namespace BRALADEX
                     {
                         serial.Close();
                     }
-                    Action<Device.ConnectEvent> action9 = action;
-                    if (action9 != null)
+                    if (action != null)
                     {
-                        action9(Device.ConnectEvent.VerifySuccess);
+                        action(Device.ConnectEvent.VerifySuccess);
                     }
                     return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], 1, 0, 0, 0));
                 }
@@ -230,10 +226,9 @@ namespace BRALADEX
                     {
                         serial.Close();
                     }
-                    Action<Device.ConnectEvent> action12 = action;
-                    if (action12 != null)
+                    if (action != null)
                     {
-                        action12(Device.ConnectEvent.VerifySuccess);
+                        action(Device.ConnectEvent.VerifySuccess);
                     }
                     return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], 1, (int)data[3], 0, 0));
                 }
@@ -260,18 +255,16 @@ namespace BRALADEX
                         {
                             serial.Close();
                         }
-                        Action<Device.ConnectEvent> action4 = action;
-                        if (action4 != null)
+                        if (action != null)
                         {
-                            action4(Device.ConnectEvent.VerifySuccess);
+                            action(Device.ConnectEvent.VerifySuccess);
                         }
                         return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], (int)data[3], (int)array5[7], 0, 0));
                     }
                     serial.Close();
-                    Action<Device.ConnectEvent> action5 = action;
-                    if (action5 != null)
+                    if (action != null)
                     {
-                        action5(Device.ConnectEvent.VerifyFailed);
+                        action(Device.ConnectEvent.VerifyFailed);
                     }
                     return new ValueTuple<bool, string, string, Device>(false, "Second respons error.", ToStringHelper.ToString(array5, ToStringHelper.DispType.Hex, " "), null);
                 }
@@ -284,39 +277,35 @@ namespace BRALADEX
                         {
                             serial.Close();
                         }
-                        Action<Device.ConnectEvent> action6 = action;
-                        if (action6 != null)
+                        if (action != null)
                         {
-                            action6(Device.ConnectEvent.VerifySuccess);
+                            action(Device.ConnectEvent.VerifySuccess);
                         }
                         // lite versions above 20 are treated as invalid and stored as 0.
                         data[6] = ((data[6] > 20) ? (byte)0 : data[6]);
                         return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], (int)data[3], (int)data[5], (int)data[6], (int)data[7]));
                     }
                     serial.Close();
-                    Action<Device.ConnectEvent> action7 = action;
-                    if (action7 != null)
+                    if (action != null)
                     {
-                        action7(Device.ConnectEvent.VerifyFailed);
+                        action(Device.ConnectEvent.VerifyFailed);
                     }
                     return new ValueTuple<bool, string, string, Device>(false, "Unsupport response data, please update your software.", "response:" + ToStringHelper.ToString(data, ToStringHelper.DispType.Hex, " "), null);
                 }
                 else
                 {
                     serial.Close();
-                    Action<Device.ConnectEvent> action8 = action;
-                    if (action8 != null)
+                    if (action != null)
                     {
-                        action8(Device.ConnectEvent.VerifyFailed);
+                        action(Device.ConnectEvent.VerifyFailed);
                     }
                     return new ValueTuple<bool, string, string, Device>(false, "Unsupport response data(control version not support), please update your software.", "response:" + ToStringHelper.ToString(data, ToStringHelper.DispType.Hex, " "), null);
                 }
             }
             serial.Close();
-            Action<Device.ConnectEvent> action10 = action;
-            if (action10 != null)
+            if (action != null)
             {
-                action10(Device.ConnectEvent.VerifyFailed);
+                action(Device.ConnectEvent.VerifyFailed);
             }
             return new ValueTuple<bool, string, string, Device>(false, "Unsupported device, please update your software.", "response:" + ToStringHelper.ToString(data, ToStringHelper.DispType.Hex, " "), null);
         }
