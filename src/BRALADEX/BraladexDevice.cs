@@ -248,8 +248,8 @@ namespace BRALADEX
                         85
                     }, 0, 8);
                     await Task.Delay(50);
-                    byte[] array5 = serial.ReadAllBytes();
-                    if (array5.Length > 8 && array5[0] == byte.MaxValue && array5[3] == 1)
+                    byte[] secondReply = serial.ReadAllBytes();
+                    if (secondReply.Length > 8 && secondReply[0] == byte.MaxValue && secondReply[3] == 1)
                     {
                         if (closePortWhenSuccess)
                         {
@@ -259,14 +259,14 @@ namespace BRALADEX
                         {
                             action(Device.ConnectEvent.VerifySuccess);
                         }
-                        return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], (int)data[3], (int)array5[7], 0, 0));
+                        return new ValueTuple<bool, string, string, Device>(true, "", "", new Device((Model)data[2], data[3], secondReply[7], 0, 0));
                     }
                     serial.Close();
                     if (action != null)
                     {
                         action(Device.ConnectEvent.VerifyFailed);
                     }
-                    return new ValueTuple<bool, string, string, Device>(false, "Second respons error.", ToStringHelper.ToString(array5, ToStringHelper.DispType.Hex, " "), null);
+                    return new ValueTuple<bool, string, string, Device>(false, "Second respons error.", ToStringHelper.ToString(secondReply, ToStringHelper.DispType.Hex, " "), null);
                 }
                 // A reply shorter than 8 bytes carries no versions and is unsupported.
                 if (data[3] == 1)
